@@ -1,0 +1,74 @@
+namespace Lumos
+{
+    using Microsoft.WindowsMobile.Status;
+    using System;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Reflection;
+    using System.Runtime.InteropServices;
+    using System.Threading;
+
+    /// <summary>
+    /// Single-instance entry point. A named mutex detects a second copy, and a registry value holds
+    /// the running copy's process id so it can be stopped.
+    /// </summary>
+    internal static class Program
+    {
+        public const int ERROR_ALREADY_EXISTS = 0xb7;
+        public static clsMain mainClass;
+        public static RegistryState killSignal = new RegistryState("HKEY_CURRENT_USER\\Software\\HTC", "Signal");
+
+        [DllImport("coredll.dll", EntryPoint="CreateMutex", SetLastError=true)]
+        public static extern IntPtr CreateMutex(IntPtr lpMutexAttributes, bool InitialOwner, string MutexName);
+        [MTAThread]
+        private static void Main()
+        {
+            Thread.CurrentThread.Priority = ThreadPriority.Normal;
+            CONFIG.AppPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\";
+            // The mutex handle is never released or closed, so the name stays held for the whole
+            // process lifetime.
+            CreateMutex(IntPtr.Zero, true, "Lumos");
+            // 0xb7 is ERROR_ALREADY_EXISTS. The offer to stop is shown only when a non-zero
+            // process id was stored; otherwise this copy starts as the primary and overwrites the
+            // id.
+            if ((Marshal.GetLastWin32Error() == 0xb7) && ((killSignal != null) && ((killSignal.CurrentValue != null) && (killSignal.CurrentValue.ToString() != "0"))))
+            {
+                if (System.Windows.Forms.MessageBox.Show("Do you want to disable Lumos?", "Running 2x", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question, System.Windows.Forms.MessageBoxDefaultButton.Button1) == System.Windows.Forms.DialogResult.Yes)
+                {
+                    if ((killSignal != null) && ((killSignal.CurrentValue != null) && (killSignal.CurrentValue.ToString() != "0")))
+                    {
+                        try
+                        {
+                            // Any failure, for example a stale id of a process that has already
+                            // exited, is ignored.
+                            Process processById = Process.GetProcessById(int.Parse(killSignal.CurrentValue.ToString()));
+                            processById.Kill();
+                        }
+                        catch
+                        {
+                        }
+                    }
+                    System.Windows.Forms.Application.Exit();
+                }
+                else
+                {
+                    System.Windows.Forms.Application.Exit();
+                }
+            }
+            else
+            {
+                Process currentProcess = Process.GetCurrentProcess();
+                // Publishes this process id for a later copy to find; it is never reset to 0 on
+                // exit.
+                killSignal.CurrentValue = currentProcess.Id;
+                Thread.CurrentThread.Name = "Lumos";
+                Thread.CurrentThread.IsBackground = true;
+                System.Windows.Forms.Application.DoEvents();
+                Thread.CurrentThread.Priority = ThreadPriority.BelowNormal;
+                // Blocks here for the life of the program, because the clsMain constructor runs
+                // the loop.
+                mainClass = new clsMain();
+            }
+        }
+    }
+}
