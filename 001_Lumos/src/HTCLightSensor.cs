@@ -40,3 +40,33 @@ namespace Lumos
         }
     }
 }
+
+namespace Lumos
+{
+    using System;
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// Luminance is an int: GetLumens doubles it, and the lumen range reaches 1444.
+    /// </summary>
+    public struct HTCLightSensorData
+    {
+        public int Reserved0;
+
+        public int Luminance;
+    }
+
+    internal static class HTCNativeMethods
+    {
+        [DllImport("HTCSensorSDK", EntryPoint = "HTCSensorOpen")]
+        public static extern IntPtr HTCSensorOpen(HTCSensor sensor);
+    }
+
+    internal enum HTCSensor : uint
+    {
+        Something,
+        GSensor,
+        Light,
+        Another
+    }
+}

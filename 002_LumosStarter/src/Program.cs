@@ -51,9 +51,9 @@ namespace LumosStarter
         {
             Thread.CurrentThread.Priority = ThreadPriority.Normal;
 
-            // CodeBase holds the full path of this executable, so Lumos.exe is looked for in the
+            // Location holds the full path of this executable, so Lumos.exe is looked for in the
             // same folder.
-            string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\";
+            string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
 
             Process p;
 
