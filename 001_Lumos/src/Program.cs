@@ -24,7 +24,7 @@ namespace Lumos
         private static void Main()
         {
             Thread.CurrentThread.Priority = ThreadPriority.Normal;
-            CONFIG.AppPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\";
+            CONFIG.AppPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
             // The mutex handle is never released or closed, so the name stays held for the whole
             // process lifetime.
             CreateMutex(IntPtr.Zero, true, "Lumos");

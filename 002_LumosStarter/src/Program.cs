@@ -53,7 +53,7 @@ namespace LumosStarter
 
             // Location holds the full path of this executable, so Lumos.exe is looked for in the
             // same folder.
-            string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
+            string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
 
             Process p;
 

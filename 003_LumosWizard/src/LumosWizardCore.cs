@@ -70,6 +70,9 @@ namespace LumosWizard
 
         [DllImport("HTCSensorSDK", EntryPoint="HTCSensorClose")]
         public static extern void HTCSensorClose(IntPtr handle);
+
+        [DllImport("HTCSensorSDK")]
+        public static extern IntPtr HTCSensorGetDataOutput(IntPtr handle, out HTCLightSensorData sensorData);
     }
 
     internal enum HTCSensor : uint
