@@ -200,36 +200,34 @@ namespace LumosWizard
             input.Value = Math.Max(input.Minimum, Math.Min(input.Maximum, value));
         }
 
+        /// <summary>
+        /// Adds a control with its text translated.
+        /// </summary>
+        private static T place<T>(Control parent, T control, string text, Rectangle bounds) where T : Control
+        {
+            control.Text = text;
+            MSG.control(control);
+            control.Bounds = bounds;
+            parent.Controls.Add(control);
+            return control;
+        }
+
         private static Label label(Control parent, string text, int number)
         {
-            Label label = new Label();
-            label.Text = text;
-            MSG.control(label);
-            label.Bounds = new Rectangle(8, 12 + number * 28, 450, 20);
-            parent.Controls.Add(label);
-            return label;
+            return place(parent, new Label(), text, new Rectangle(8, 12 + number * 28, 450, 20));
         }
 
         private static Button button(Control parent, string text, Rectangle bounds, EventHandler click)
         {
-            Button button = new Button();
-            button.Text = text;
-            MSG.control(button);
-            button.Bounds = bounds;
+            Button button = place(parent, new Button(), text, bounds);
             button.Click += click;
-            parent.Controls.Add(button);
             return button;
         }
 
         private static CheckBox check(Control parent, string text, int number, int value)
         {
-            CheckBox check = new CheckBox();
-            check.Text = text;
-            MSG.control(check);
+            CheckBox check = place(parent, new CheckBox(), text, new Rectangle(8, 10 + number * 28, 450, 24));
             check.Checked = value == 1;
-            check.Bounds = row(number);
-            check.Width = 450;
-            parent.Controls.Add(check);
             return check;
         }
 
