@@ -35,7 +35,11 @@ namespace LumosTests
         public void Dispose()
         {
             foreach (Process process in started)
+            {
                 if (!process.HasExited) process.Kill();
+                process.WaitForExit();
+            }
+            Phone.Clean();
         }
 
         Process StartLumos(string folder)
@@ -102,7 +106,7 @@ namespace LumosTests
             Assert.Equal(new[] { "No configuration file found." }, messages);
             Process wizard = null;
             Assert.True(Phone.WaitFor(() => (wizard = Phone.Find(folder + "LumosWizard.exe")) != null));
-            wizard.Kill();
+            started.Add(wizard);
         }
 
         [Fact]

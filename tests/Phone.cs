@@ -19,6 +19,8 @@ namespace LumosTests
     /// </summary>
     static class Phone
     {
+        static readonly List<string> folders = new List<string>();
+
         /// <summary>
         /// A new folder holding the programs and the given files (name, text, name, text ...); it
         /// becomes the current directory, where the stand-ins keep their state.
@@ -28,6 +30,7 @@ namespace LumosTests
             string programs = Path.GetDirectoryName(typeof(Phone).Assembly.Location);
             string folder = Path.Combine(Path.GetTempPath(), "lumos-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(folder);
+            folders.Add(folder);
             foreach (string file in Directory.GetFiles(programs))
                 if (file.EndsWith(".exe") || file.EndsWith(".dll") || file.EndsWith(".so"))
                     File.Copy(file, folder + Path.GetFileName(file));
@@ -38,6 +41,16 @@ namespace LumosTests
             }
             Directory.SetCurrentDirectory(folder);
             return folder;
+        }
+
+        /// <summary>
+        /// Removes the folders made so far, once the programs run in them have ended.
+        /// </summary>
+        public static void Clean()
+        {
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            foreach (string folder in folders) Directory.Delete(folder, true);
+            folders.Clear();
         }
 
         public static Process Run(string folder, string program)

@@ -15,6 +15,7 @@ namespace LumosTests
         public void Dispose()
         {
             if (form != null) form.Dispose();
+            Phone.Clean();
         }
 
         /// <summary>
