@@ -118,7 +118,7 @@ namespace LumosTests
             List<string> messages = Phone.Answer(DialogResult.OK, CONFIG.doSetup);
 
             Assert.Equal(4, messages.Count);
-            Assert.StartsWith("Syntax error in MANUALx", messages[0]);
+            Assert.StartsWith("Syntax error in MANUALx", messages[1]);
             Assert.Equal(0, CONFIG.BACKLIGHT_MODE);
             Assert.Equal(new[] { 2, 8 }, new[] { CONFIG.MIN_BACKLIGHT, CONFIG.MAX_BACKLIGHT });
             Assert.Equal(new[] { 0, 700 }, new[] { CONFIG.MIN_BL_LUMENS, CONFIG.MAX_BL_LUMENS });

@@ -129,7 +129,7 @@ namespace LumosTests
         [Fact]
         public void SettingsAreParsedAndCheckedOnce()
         {
-            string folder = Phone.Folder("settings.txt", "EXTRA_POLLS_BEFORE_SET = -3\nMIN_BL_LUMENS = 50\nMAX_BL_LUMENS = 50\nUSE_ON_AC_POWER = 5\nEXCPRG: Notes, 3\nEXCPRG: Notes, 4\nEXCPRG: Mail, loud\n// EXCPRG: Hidden, 1\n");
+            string folder = Phone.Folder("settings.txt", "EXTRA_POLLS_BEFORE_SET = -3\nMIN_BL_LUMENS = 50\nMAX_BL_LUMENS = 50\nUSE_ON_AC_POWER = 0\nUSE_ON_AC_POWER = 5\nEXCPRG: Notes, 3\nEXCPRG: Notes, 4\nEXCPRG: Mail, loud\n// EXCPRG: Hidden, 1\n");
             List<string> messages = Phone.Answer(DialogResult.OK, delegate
             {
                 Reset(folder);

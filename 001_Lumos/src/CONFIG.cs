@@ -218,6 +218,19 @@ namespace Lumos
                 {
                     System.Windows.Forms.MessageBox.Show("Syntax error in BACKLIGHT_MODE, using default '" + BACKLIGHT_MODE.ToString() + "'(LINEAR)!");
                 }
+                // The backlight caps are checked first, since MANUAL is clamped by them.
+                if (MIN_BACKLIGHT > MAX_BACKLIGHT)
+                {
+                    System.Windows.Forms.MessageBox.Show("Your MIN_BACKLIGHT and MAX_BACKLIGHT settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
+                    MIN_BACKLIGHT = 2;
+                    MAX_BACKLIGHT = 8;
+                }
+                if (MIN_BACKLIGHT == MAX_BACKLIGHT)
+                {
+                    System.Windows.Forms.MessageBox.Show("Your MIN_BACKLIGHT and MAX_BACKLIGHT settings must not be equal, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
+                    MIN_BACKLIGHT = 2;
+                    MAX_BACKLIGHT = 8;
+                }
                 // Holds one lumen threshold per hardware level, indexed by level minus the
                 // reported minimum; for hardware levels 0..10 that is 11 entries.
                 MANUAL = new int[(MAX_REPORTED_BACKLIGHT - MIN_REPORTED_BACKLIGHT) + 1];
@@ -246,20 +259,8 @@ namespace Lumos
                     System.Windows.Forms.MessageBox.Show("Syntax error in MANUALx, switching to default LINEAR BL control!");
                     BACKLIGHT_MODE = 0;
                 }
-                // These sanity checks run after MANUAL was built, so MANUAL was filled using the
-                // uncorrected limits.
-                if (MIN_BACKLIGHT > MAX_BACKLIGHT)
-                {
-                    System.Windows.Forms.MessageBox.Show("Your MIN_BACKLIGHT and MAX_BACKLIGHT settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
-                    MIN_BACKLIGHT = 2;
-                    MAX_BACKLIGHT = 8;
-                }
-                if (MIN_BACKLIGHT == MAX_BACKLIGHT)
-                {
-                    System.Windows.Forms.MessageBox.Show("Your MIN_BACKLIGHT and MAX_BACKLIGHT settings must not be equal, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
-                    MIN_BACKLIGHT = 2;
-                    MAX_BACKLIGHT = 8;
-                }
+                // The lumen checks below run after MANUAL was built, so MANUAL keeps the lumen
+                // limits as read.
                 if (MIN_BL_LUMENS > MAX_BL_LUMENS)
                 {
                     System.Windows.Forms.MessageBox.Show("Your MIN_BL_LUMENS and MAX_BL_LUMENS settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
@@ -316,7 +317,7 @@ namespace Lumos
 
         /// <summary>
         /// Expects "TAG: name, level". The name is the text between the first colon and the first
-        /// comma, and the level is the rest. Add throws on a duplicate name.
+        /// comma, and the level is the rest. A duplicate name is ignored.
         /// </summary>
         private static void parseExcProg(string line)
         {
@@ -341,30 +342,35 @@ namespace Lumos
             }
             // The tag is searched anywhere in the trimmed line, so an application name containing
             // another tag can send the rule to the wrong table.
-            if (line.Contains("EXCPRG"))
+            try
             {
-                exceptions.Add(str2, num2);
+                if (line.Contains("EXCPRG"))
+                {
+                    exceptions.Add(str2, num2);
+                }
+                else if (line.Contains("EXCCLS"))
+                {
+                    exceptions_class.Add(str2, num2);
+                }
+                else if (line.Contains("EXCCLP"))
+                {
+                    exceptions_progclass.Add(str2, num2);
+                }
             }
-            else if (line.Contains("EXCCLS"))
+            catch (ArgumentException)
             {
-                exceptions_class.Add(str2, num2);
-            }
-            else if (line.Contains("EXCCLP"))
-            {
-                exceptions_progclass.Add(str2, num2);
+                // A repeated name keeps its first level, as LumosWizard does.
             }
         }
 
         /// <summary>
         /// A line holding "//" anywhere is ignored entirely. Otherwise key=value lines go into
-        /// settings, where a repeated key makes Add throw. EXCPRG, EXCCLS and EXCCLP lines are
+        /// settings, where a repeated key keeps its last value. EXCPRG, EXCCLS and EXCCLP lines are
         /// rules.
         /// </summary>
         private static void parseLine(string line)
         {
-            // EXCCLP lines that contain "=" are not excluded here, so they are read as settings
-            // instead of rules.
-            if (!line.Contains("//") && line.Contains("=") && !line.Contains("EXCPRG") && !line.Contains("EXCCLS") && !line.Contains("EXCCLS2"))
+            if (!line.Contains("//") && line.Contains("=") && !line.Contains("EXCPRG") && !line.Contains("EXCCLS") && !line.Contains("EXCCLP"))
             {
                 line = line.Trim();
                 int index = line.IndexOf("=");
@@ -372,7 +378,7 @@ namespace Lumos
                 key = key.Trim();
                 line = line.Substring(index + 1, (line.Length - index) - 1);
                 line = line.Trim();
-                settings.Add(key, line);
+                settings[key] = line;
             }
             else if (line.Contains("EXCPRG") || line.Contains("EXCCLS") || line.Contains("EXCCLP"))
             {

@@ -248,31 +248,7 @@ namespace LumosWizard
                     MessageBox.Show("Syntax error in BACKLIGHT_MODE, using default '" + BACKLIGHT_MODE + "'(LINEAR)!");
                 }
 
-                //settings manual ...with fallbacks
-                MANUAL = new int[MAX_REPORTED_BACKLIGHT - MIN_REPORTED_BACKLIGHT + 1];
-                // One parse error leaves the rest of the table as it is and falls back to mode 0.
-                try
-                {
-                    // Levels outside MIN_BACKLIGHT..MAX_BACKLIGHT are overwritten whatever the
-                    // file says. With 2..8, levels 0 and 1 get MIN_BL_LUMENS and levels 9 to 11
-                    // get MAX_BL_LUMENS.
-                    for (int i = MIN_REPORTED_BACKLIGHT; i < MAX_REPORTED_BACKLIGHT + 1; i++)
-                    {
-                        if (settings.ContainsKey("MANUAL" + i))
-                            MANUAL[i - MIN_REPORTED_BACKLIGHT] = int.Parse(settings["MANUAL" + i]);
-                        // This uses the caps as read, before the checks below may reset them to
-                        // 2..8.
-                        if (i < MIN_BACKLIGHT) MANUAL[i - MIN_REPORTED_BACKLIGHT] = MIN_BL_LUMENS;
-                        if (i > MAX_BACKLIGHT) MANUAL[i - MIN_REPORTED_BACKLIGHT] = MAX_BL_LUMENS;
-                    }
-                }
-                catch {
-                    MessageBox.Show("Syntax error in MANUALx, switching to default LINEAR BL control!");
-                    BACKLIGHT_MODE = 0;
-                }
-
-                /*****FINAL CORRECTNESS CHECK*******/
-
+                // The backlight caps are checked first, since MANUAL is clamped by them.
                 if (MIN_BACKLIGHT > MAX_BACKLIGHT)
                 {
                     // The pair is reset together, so both return to the defaults of 2 and 8.
@@ -288,6 +264,32 @@ namespace LumosWizard
                     MAX_BACKLIGHT = 8;
 
                 }
+
+                //settings manual ...with fallbacks
+                MANUAL = new int[MAX_REPORTED_BACKLIGHT - MIN_REPORTED_BACKLIGHT + 1];
+                // One parse error leaves the rest of the table as it is and falls back to mode 0.
+                try
+                {
+                    // Levels outside MIN_BACKLIGHT..MAX_BACKLIGHT are overwritten whatever the
+                    // file says. With 2..8, levels 0 and 1 get MIN_BL_LUMENS and levels 9 to 11
+                    // get MAX_BL_LUMENS.
+                    for (int i = MIN_REPORTED_BACKLIGHT; i < MAX_REPORTED_BACKLIGHT + 1; i++)
+                    {
+                        if (settings.ContainsKey("MANUAL" + i))
+                            MANUAL[i - MIN_REPORTED_BACKLIGHT] = int.Parse(settings["MANUAL" + i]);
+                        // This uses the lumen limits as read, before the checks below may reset
+                        // them.
+                        if (i < MIN_BACKLIGHT) MANUAL[i - MIN_REPORTED_BACKLIGHT] = MIN_BL_LUMENS;
+                        if (i > MAX_BACKLIGHT) MANUAL[i - MIN_REPORTED_BACKLIGHT] = MAX_BL_LUMENS;
+                    }
+                }
+                catch {
+                    MessageBox.Show("Syntax error in MANUALx, switching to default LINEAR BL control!");
+                    BACKLIGHT_MODE = 0;
+                }
+
+                /*****FINAL CORRECTNESS CHECK*******/
+
                 // The lumen defaults used here, 0 and 700, differ from the field initial value of
                 // 1444.
                 if (MIN_BL_LUMENS > MAX_BL_LUMENS)
@@ -374,7 +376,7 @@ namespace LumosWizard
         private static void parseLine(string line)
         {
             //Ignore comments
-            if (!line.Contains("//") && line.Contains("=") && !line.Contains("EXCPRG") && !line.Contains("EXCCLS") && !line.Contains("EXCCLS2"))
+            if (!line.Contains("//") && line.Contains("=") && !line.Contains("EXCPRG") && !line.Contains("EXCCLS") && !line.Contains("EXCCLP"))
             {
                 //strip whitespaces
                 line = line.Trim();
@@ -384,7 +386,7 @@ namespace LumosWizard
 
                 //split left from right side
                 string leftSide = line.Substring(0, atIndex);
-                // A key may appear only once, because Dictionary.Add rejects a repeat.
+                // A repeated key keeps the value of its last line.
                 leftSide = leftSide.Trim();
 
                 // Everything after the first '=' is the value, so the value may itself contain
@@ -392,7 +394,7 @@ namespace LumosWizard
                 line = line.Substring(atIndex + 1, line.Length - atIndex - 1);
                 line = line.Trim();
 
-                settings.Add(leftSide, line);
+                settings[leftSide] = line;
             }
             else
             {

@@ -18,10 +18,10 @@ namespace LumosWizard
         /// </summary>
         public ExceptionEntry(Control owner, int x, int y, int number)
         {
-            // Both operands are ints, so the scale is a whole number. A 480-wide grandparent gives
-            // 2, and anything from 240 to 479 wide gives 1.
-            float widthmultiplier = owner.Parent.Parent.Width / 240;
-            float heightmultiplier = owner.Parent.Parent.Height / 268;
+            // The scale is the grandparent's size over 240x268: a 480-wide grandparent gives 2,
+            // and a 240-high one about 0.9.
+            float widthmultiplier = owner.Parent.Parent.Width / 240f;
+            float heightmultiplier = owner.Parent.Parent.Height / 268f;
 
             name = new TextBox();
             // The sizes are laid out for a 240x268 area and multiplied by the scale.
