@@ -33,9 +33,9 @@ namespace Lumos
         public static int MIN_BL_LUMENS = 0;
         public static int MIN_REPORTED_BACKLIGHT;
         /// <summary>
-        /// Milliseconds between polls; 0x4e2 is 1250 ms.
+        /// Milliseconds between polls.
         /// </summary>
-        public static int POLLING_INTERVAL = 0x4e2;
+        public static int POLLING_INTERVAL = 1250;
         public static int USE_ON_AC_POWER = 1;
         private static System.Collections.Generic.Dictionary<string, string> settings;
         public static int VERSION = -1;
@@ -284,13 +284,12 @@ namespace Lumos
                 if (POLLING_INTERVAL < 1)
                 {
                     System.Windows.Forms.MessageBox.Show("Your POLLING_INTERVAL settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
-                    POLLING_INTERVAL = 0x4e2;
+                    POLLING_INTERVAL = 1250;
                 }
-                // 0x1770 is 6000 ms, the upper bound stated in the message.
-                if (POLLING_INTERVAL > 0x1770)
+                if (POLLING_INTERVAL > 6000)
                 {
                     System.Windows.Forms.MessageBox.Show("Sorry but maximum POLLING_INTERVAL is 6 seconds (6000) in order to be able to manage the service properly.");
-                    POLLING_INTERVAL = 0x1770;
+                    POLLING_INTERVAL = 6000;
                 }
                 if (EXTRA_POLLS_BEFORE_SET < 0)
                 {

@@ -37,9 +37,9 @@ namespace Lumos
         {
             try
             {
-                // POWER_NAME flag 1 makes "BKL1:" be read as a device name. On failure curState
+                // The POWER_NAME flag makes "BKL1:" be read as a device name. On failure curState
                 // keeps its previous value.
-                GetDevicePower("BKL1:", 1, ref curState);
+                GetDevicePower("BKL1:", POWER_NAME, ref curState);
             }
             catch
             {

@@ -28,10 +28,9 @@ namespace Lumos
             // The mutex handle is never released or closed, so the name stays held for the whole
             // process lifetime.
             CreateMutex(IntPtr.Zero, true, "Lumos");
-            // 0xb7 is ERROR_ALREADY_EXISTS. The offer to stop is shown only when a non-zero
-            // process id was stored; otherwise this copy starts as the primary and overwrites the
-            // id.
-            if ((Marshal.GetLastWin32Error() == 0xb7) && ((killSignal != null) && ((killSignal.CurrentValue != null) && (killSignal.CurrentValue.ToString() != "0"))))
+            // The offer to stop is shown only when a non-zero process id was stored; otherwise
+            // this copy starts as the primary and overwrites the id.
+            if ((Marshal.GetLastWin32Error() == ERROR_ALREADY_EXISTS) && ((killSignal != null) && ((killSignal.CurrentValue != null) && (killSignal.CurrentValue.ToString() != "0"))))
             {
                 if (System.Windows.Forms.MessageBox.Show("Do you want to disable Lumos?", "Running 2x", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question, System.Windows.Forms.MessageBoxDefaultButton.Button1) == System.Windows.Forms.DialogResult.Yes)
                 {

@@ -88,7 +88,7 @@ namespace Lumos
             {
                 // Titles longer than 63 characters are truncated, so longer rule names can never
                 // match.
-                int capacity = 0x40;
+                int capacity = 64;
                 StringBuilder s = new StringBuilder(capacity);
                 GetWindowText(hwnd, s, capacity);
                 return s.ToString();
