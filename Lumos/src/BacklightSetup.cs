@@ -116,7 +116,7 @@ namespace Lumos
                         // Small changes within the tolerance are held back, but reaching either
                         // hardware end is always applied. For example, with tolerance 2 and
                         // current 5, a new level of 6 is skipped while 8 is applied.
-                        if (((Math.Abs((int) (brightness - curBrightness)) > CONFIG.BACKLIGHT_TOLERANCE) || (brightness == CONFIG.MIN_REPORTED_BACKLIGHT)) || (brightness == CONFIG.MAX_REPORTED_BACKLIGHT))
+                        if (Math.Abs(brightness - curBrightness) > CONFIG.BACKLIGHT_TOLERANCE || brightness == CONFIG.MIN_REPORTED_BACKLIGHT || brightness == CONFIG.MAX_REPORTED_BACKLIGHT)
                         {
                             changeBrightness(brightness);
                         }

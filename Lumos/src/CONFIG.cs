@@ -18,9 +18,9 @@ namespace Lumos
         public static int EXCEPTION_BACKLIGHT = -1;
         public static int EXCEPTION_ONLY_ACTIVE_WINDOW = 0;
         public static int EXTRA_POLLS_BEFORE_SET = 1;
-        public static System.Collections.Generic.Dictionary<string, int> exceptions;
-        public static System.Collections.Generic.Dictionary<string, int> exceptions_class;
-        public static System.Collections.Generic.Dictionary<string, int> exceptions_progclass;
+        public static Dictionary<string, int> exceptions;
+        public static Dictionary<string, int> exceptions_class;
+        public static Dictionary<string, int> exceptions_progclass;
         public static string AppPath;
         public static int[] MANUAL;
         public static int MAX_BACKLIGHT = 8;
@@ -37,7 +37,7 @@ namespace Lumos
         /// </summary>
         public static int POLLING_INTERVAL = 1250;
         public static int USE_ON_AC_POWER = 1;
-        private static System.Collections.Generic.Dictionary<string, string> settings;
+        private static Dictionary<string, string> settings;
         public static int VERSION = -1;
 
         /// <summary>
@@ -46,34 +46,34 @@ namespace Lumos
         /// </summary>
         public static void doSetup()
         {
-            settings = new System.Collections.Generic.Dictionary<string, string>();
-            exceptions = new System.Collections.Generic.Dictionary<string, int>();
-            exceptions_class = new System.Collections.Generic.Dictionary<string, int>();
-            exceptions_progclass = new System.Collections.Generic.Dictionary<string, int>();
-            System.IO.StreamReader reader = null;
+            settings = new Dictionary<string, string>();
+            exceptions = new Dictionary<string, int>();
+            exceptions_class = new Dictionary<string, int>();
+            exceptions_progclass = new Dictionary<string, int>();
+            StreamReader reader = null;
             try
             {
-                reader = new System.IO.StreamReader(AppPath + "settings.txt");
+                reader = new StreamReader(AppPath + "settings.txt");
                 string line = "";
                 while ((line = reader.ReadLine()) != null)
                 {
                     parseLine(line);
                 }
             }
-            catch (System.IO.FileNotFoundException)
+            catch (FileNotFoundException)
             {
-                System.Windows.Forms.MessageBox.Show("No configuration file found.", "Lumos");
+                MessageBox.Show("No configuration file found.", "Lumos");
                 System.Diagnostics.Process.Start(AppPath + "LumosWizard.exe", "");
-                System.Windows.Forms.Application.Exit();
+                Application.Exit();
                 // Aborting the thread stops the clsMain constructor from running on without
                 // settings; the wizard is started to create the file.
-                System.Threading.Thread.CurrentThread.Abort();
+                Thread.CurrentThread.Abort();
             }
-            catch (System.IO.IOException)
+            catch (IOException)
             {
-                System.Windows.Forms.MessageBox.Show("The Lumos configuration file is already open in another program, please close your Pocket Word and try again ;)", "Closing");
-                System.Windows.Forms.Application.Exit();
-                System.Threading.Thread.CurrentThread.Abort();
+                MessageBox.Show("The Lumos configuration file is already open in another program, please close your Pocket Word and try again ;)", "Closing");
+                Application.Exit();
+                Thread.CurrentThread.Abort();
             }
             finally
             {
@@ -95,7 +95,7 @@ namespace Lumos
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show("Syntax error in VERSION, you will be probably asked to recalibrate Lumos!");
+                    MessageBox.Show("Syntax error in VERSION, you will be probably asked to recalibrate Lumos!");
                 }
                 try
                 {
@@ -106,7 +106,7 @@ namespace Lumos
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show("Syntax error in USE_ON_AC_POWER, using default '" + USE_ON_AC_POWER.ToString() + "'!");
+                    MessageBox.Show("Syntax error in USE_ON_AC_POWER, using default '" + USE_ON_AC_POWER.ToString() + "'!");
                 }
                 try
                 {
@@ -117,7 +117,7 @@ namespace Lumos
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show("Syntax error in MAX_BL_LUMENS, using default '" + MAX_BL_LUMENS.ToString() + "'!");
+                    MessageBox.Show("Syntax error in MAX_BL_LUMENS, using default '" + MAX_BL_LUMENS.ToString() + "'!");
                 }
                 try
                 {
@@ -128,7 +128,7 @@ namespace Lumos
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show("Syntax error in MIN_BL_LUMENS, using default '" + MIN_BL_LUMENS.ToString() + "'!");
+                    MessageBox.Show("Syntax error in MIN_BL_LUMENS, using default '" + MIN_BL_LUMENS.ToString() + "'!");
                 }
                 try
                 {
@@ -139,7 +139,7 @@ namespace Lumos
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show("Syntax error in MAX_BACKLIGHT, using default '" + MAX_BACKLIGHT.ToString() + "'!");
+                    MessageBox.Show("Syntax error in MAX_BACKLIGHT, using default '" + MAX_BACKLIGHT.ToString() + "'!");
                 }
                 try
                 {
@@ -150,7 +150,7 @@ namespace Lumos
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show("Syntax error in MIN_BACKLIGHT, using default '" + MIN_BACKLIGHT.ToString() + "'!");
+                    MessageBox.Show("Syntax error in MIN_BACKLIGHT, using default '" + MIN_BACKLIGHT.ToString() + "'!");
                 }
                 try
                 {
@@ -161,7 +161,7 @@ namespace Lumos
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show("Syntax error in POLLING_INTERVAL, using default '" + POLLING_INTERVAL.ToString() + "'!");
+                    MessageBox.Show("Syntax error in POLLING_INTERVAL, using default '" + POLLING_INTERVAL.ToString() + "'!");
                 }
                 try
                 {
@@ -172,7 +172,7 @@ namespace Lumos
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show("Syntax error in EXTRA_POLLS_BEFORE_SET, using default '" + EXTRA_POLLS_BEFORE_SET.ToString() + "'!");
+                    MessageBox.Show("Syntax error in EXTRA_POLLS_BEFORE_SET, using default '" + EXTRA_POLLS_BEFORE_SET.ToString() + "'!");
                 }
                 try
                 {
@@ -183,7 +183,7 @@ namespace Lumos
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show("Syntax error in BACKLIGHT_TOLERANCE, using default '" + BACKLIGHT_TOLERANCE.ToString() + "'!");
+                    MessageBox.Show("Syntax error in BACKLIGHT_TOLERANCE, using default '" + BACKLIGHT_TOLERANCE.ToString() + "'!");
                 }
                 try
                 {
@@ -194,7 +194,7 @@ namespace Lumos
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show("Syntax error in DIM_TO_MINIMUM_BELOW, using default '" + DIM_TO_MINIMUM_BELOW.ToString() + "'!");
+                    MessageBox.Show("Syntax error in DIM_TO_MINIMUM_BELOW, using default '" + DIM_TO_MINIMUM_BELOW.ToString() + "'!");
                 }
                 try
                 {
@@ -205,7 +205,7 @@ namespace Lumos
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show("Syntax error in EXCEPTION_ONLY_ACTIVE_WINDOW, using default '" + EXCEPTION_ONLY_ACTIVE_WINDOW.ToString() + "'!");
+                    MessageBox.Show("Syntax error in EXCEPTION_ONLY_ACTIVE_WINDOW, using default '" + EXCEPTION_ONLY_ACTIVE_WINDOW.ToString() + "'!");
                 }
                 try
                 {
@@ -216,27 +216,27 @@ namespace Lumos
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show("Syntax error in BACKLIGHT_MODE, using default '" + BACKLIGHT_MODE.ToString() + "'(LINEAR)!");
+                    MessageBox.Show("Syntax error in BACKLIGHT_MODE, using default '" + BACKLIGHT_MODE.ToString() + "'(LINEAR)!");
                 }
                 // The backlight caps are checked first, since MANUAL is clamped by them.
                 if (MIN_BACKLIGHT > MAX_BACKLIGHT)
                 {
-                    System.Windows.Forms.MessageBox.Show("Your MIN_BACKLIGHT and MAX_BACKLIGHT settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
+                    MessageBox.Show("Your MIN_BACKLIGHT and MAX_BACKLIGHT settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
                     MIN_BACKLIGHT = 2;
                     MAX_BACKLIGHT = 8;
                 }
                 if (MIN_BACKLIGHT == MAX_BACKLIGHT)
                 {
-                    System.Windows.Forms.MessageBox.Show("Your MIN_BACKLIGHT and MAX_BACKLIGHT settings must not be equal, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
+                    MessageBox.Show("Your MIN_BACKLIGHT and MAX_BACKLIGHT settings must not be equal, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
                     MIN_BACKLIGHT = 2;
                     MAX_BACKLIGHT = 8;
                 }
                 // Holds one lumen threshold per hardware level, indexed by level minus the
                 // reported minimum; for hardware levels 0..10 that is 11 entries.
-                MANUAL = new int[(MAX_REPORTED_BACKLIGHT - MIN_REPORTED_BACKLIGHT) + 1];
+                MANUAL = new int[MAX_REPORTED_BACKLIGHT - MIN_REPORTED_BACKLIGHT + 1];
                 try
                 {
-                    for (int i = MIN_REPORTED_BACKLIGHT; i < (MAX_REPORTED_BACKLIGHT + 1); i++)
+                    for (int i = MIN_REPORTED_BACKLIGHT; i < MAX_REPORTED_BACKLIGHT + 1; i++)
                     {
                         if (settings.ContainsKey("MANUAL" + i.ToString()))
                         {
@@ -256,59 +256,59 @@ namespace Lumos
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show("Syntax error in MANUALx, switching to default LINEAR BL control!");
+                    MessageBox.Show("Syntax error in MANUALx, switching to default LINEAR BL control!");
                     BACKLIGHT_MODE = 0;
                 }
                 // The lumen checks below run after MANUAL was built, so MANUAL keeps the lumen
                 // limits as read.
                 if (MIN_BL_LUMENS > MAX_BL_LUMENS)
                 {
-                    System.Windows.Forms.MessageBox.Show("Your MIN_BL_LUMENS and MAX_BL_LUMENS settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
+                    MessageBox.Show("Your MIN_BL_LUMENS and MAX_BL_LUMENS settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
                     MIN_BL_LUMENS = 0;
                     MAX_BL_LUMENS = 700;
                 }
                 if (MIN_BL_LUMENS == MAX_BL_LUMENS)
                 {
-                    System.Windows.Forms.MessageBox.Show("Your MIN_BL_LUMENS and MAX_BL_LUMENS settings must not be equal, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
+                    MessageBox.Show("Your MIN_BL_LUMENS and MAX_BL_LUMENS settings must not be equal, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
                     MIN_BL_LUMENS = 0;
                     MAX_BL_LUMENS = 700;
                 }
                 // Linear mode divides by (lumen range / level range) in integer arithmetic; a
                 // smaller lumen range would make that quotient zero.
-                if ((MAX_BL_LUMENS - MIN_BL_LUMENS) < (MAX_REPORTED_BACKLIGHT - MIN_REPORTED_BACKLIGHT))
+                if (MAX_BL_LUMENS - MIN_BL_LUMENS < MAX_REPORTED_BACKLIGHT - MIN_REPORTED_BACKLIGHT)
                 {
-                    System.Windows.Forms.MessageBox.Show("Logical error - Range of sensor must be same or larger than range of backlight supported by device. MAX_BL_LUMENS - MIN_BL_LUMENS > MAX_REPORTED_BACKLIGHT - MIN_REPORTED_BACKLIGHT. Please recalibrate your sensor, reverting to defaults.");
+                    MessageBox.Show("Logical error - Range of sensor must be same or larger than range of backlight supported by device. MAX_BL_LUMENS - MIN_BL_LUMENS > MAX_REPORTED_BACKLIGHT - MIN_REPORTED_BACKLIGHT. Please recalibrate your sensor, reverting to defaults.");
                     MIN_BL_LUMENS = 0;
                     MAX_BL_LUMENS = 700;
                 }
                 if (POLLING_INTERVAL < 1)
                 {
-                    System.Windows.Forms.MessageBox.Show("Your POLLING_INTERVAL settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
+                    MessageBox.Show("Your POLLING_INTERVAL settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
                     POLLING_INTERVAL = 1250;
                 }
                 if (POLLING_INTERVAL > 6000)
                 {
-                    System.Windows.Forms.MessageBox.Show("Sorry but maximum POLLING_INTERVAL is 6 seconds (6000) in order to be able to manage the service properly.");
+                    MessageBox.Show("Sorry but maximum POLLING_INTERVAL is 6 seconds (6000) in order to be able to manage the service properly.");
                     POLLING_INTERVAL = 6000;
                 }
                 if (EXTRA_POLLS_BEFORE_SET < 0)
                 {
-                    System.Windows.Forms.MessageBox.Show("Your EXTRA_POLLS_BEFORE_SET settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
+                    MessageBox.Show("Your EXTRA_POLLS_BEFORE_SET settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
                     EXTRA_POLLS_BEFORE_SET = 1;
                 }
                 if (BACKLIGHT_TOLERANCE < 0)
                 {
-                    System.Windows.Forms.MessageBox.Show("Your BACKLIGHT_TOLERANCE settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
+                    MessageBox.Show("Your BACKLIGHT_TOLERANCE settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
                     BACKLIGHT_TOLERANCE = 0;
                 }
-                if ((USE_ON_AC_POWER != 0) && (USE_ON_AC_POWER != 1))
+                if (USE_ON_AC_POWER != 0 && USE_ON_AC_POWER != 1)
                 {
-                    System.Windows.Forms.MessageBox.Show("Your USE_ON_AC_POWER settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
+                    MessageBox.Show("Your USE_ON_AC_POWER settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
                     USE_ON_AC_POWER = 1;
                 }
-                if ((EXCEPTION_ONLY_ACTIVE_WINDOW != 0) && (EXCEPTION_ONLY_ACTIVE_WINDOW != 1))
+                if (EXCEPTION_ONLY_ACTIVE_WINDOW != 0 && EXCEPTION_ONLY_ACTIVE_WINDOW != 1)
                 {
-                    System.Windows.Forms.MessageBox.Show("Your EXCEPTION_ONLY_ACTIVE_WINDOW settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
+                    MessageBox.Show("Your EXCEPTION_ONLY_ACTIVE_WINDOW settings don't make any sense, reverting to default. Please start LumosWizard and apply to automatically fix this problem.");
                     EXCEPTION_ONLY_ACTIVE_WINDOW = 0;
                 }
             }
@@ -322,12 +322,12 @@ namespace Lumos
         {
             line = line.Trim();
             int index = line.IndexOf(":");
-            string s = line.Substring(index + 1, (line.Length - index) - 1);
+            string s = line.Substring(index + 1, line.Length - index - 1);
             s = s.Trim();
             index = s.IndexOf(",");
             string str2 = s.Substring(0, index);
             str2 = str2.Trim();
-            s = s.Substring(index + 1, (s.Length - index) - 1);
+            s = s.Substring(index + 1, s.Length - index - 1);
             s = s.Trim();
             int num2 = 0;
             try
@@ -336,7 +336,7 @@ namespace Lumos
             }
             catch
             {
-                System.Windows.Forms.MessageBox.Show("Brigtness level for application " + str2 + " is invalid, discarting rule.");
+                MessageBox.Show("Brigtness level for application " + str2 + " is invalid, discarting rule.");
                 return;
             }
             // The tag is searched anywhere in the trimmed line, so an application name containing
@@ -375,13 +375,13 @@ namespace Lumos
                 int index = line.IndexOf("=");
                 string key = line.Substring(0, index);
                 key = key.Trim();
-                line = line.Substring(index + 1, (line.Length - index) - 1);
+                line = line.Substring(index + 1, line.Length - index - 1);
                 line = line.Trim();
                 settings[key] = line;
             }
             else if (line.Contains("EXCPRG") || line.Contains("EXCCLS") || line.Contains("EXCCLP"))
             {
-                if (line.Contains(":") && (line.Contains(",") && !line.Contains("//")))
+                if (line.Contains(":") && line.Contains(",") && !line.Contains("//"))
                 {
                     parseExcProg(line);
                 }
@@ -396,8 +396,8 @@ namespace Lumos
         {
             if (MANUAL == null)
             {
-                MANUAL = new int[(MAX_REPORTED_BACKLIGHT - MIN_REPORTED_BACKLIGHT) + 1];
-                for (int i = MIN_REPORTED_BACKLIGHT; i < (MAX_REPORTED_BACKLIGHT + 1); i++)
+                MANUAL = new int[MAX_REPORTED_BACKLIGHT - MIN_REPORTED_BACKLIGHT + 1];
+                for (int i = MIN_REPORTED_BACKLIGHT; i < MAX_REPORTED_BACKLIGHT + 1; i++)
                 {
                     MANUAL[i - MIN_REPORTED_BACKLIGHT] = 0;
                 }

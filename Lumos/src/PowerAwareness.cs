@@ -8,7 +8,7 @@ namespace Lumos
     /// </summary>
     internal class PowerAwareness
     {
-        public PowerAwareness.DevicePowerState curState;
+        public DevicePowerState curState;
         public static bool lastACPowerState;
         public const int POWER_NAME = 1;
 

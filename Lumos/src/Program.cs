@@ -7,6 +7,7 @@ namespace Lumos
     using System.Reflection;
     using System.Runtime.InteropServices;
     using System.Threading;
+    using System.Windows.Forms;
 
     /// <summary>
     /// Single-instance entry point. A named mutex detects a second copy, and a registry value holds
@@ -30,39 +31,37 @@ namespace Lumos
             CreateMutex(IntPtr.Zero, true, "Lumos");
             // The offer to stop is shown only when a non-zero process id was stored; otherwise
             // this copy starts as the primary and overwrites the id.
-            if ((Marshal.GetLastWin32Error() == ERROR_ALREADY_EXISTS) && ((killSignal != null) && ((killSignal.CurrentValue != null) && (killSignal.CurrentValue.ToString() != "0"))))
+            if (Marshal.GetLastWin32Error() == ERROR_ALREADY_EXISTS && killSignal != null && killSignal.CurrentValue != null && killSignal.CurrentValue.ToString() != "0")
             {
-                if (System.Windows.Forms.MessageBox.Show("Do you want to disable Lumos?", "Running 2x", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question, System.Windows.Forms.MessageBoxDefaultButton.Button1) == System.Windows.Forms.DialogResult.Yes)
+                if (MessageBox.Show("Do you want to disable Lumos?", "Running 2x", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
                 {
-                    if ((killSignal != null) && ((killSignal.CurrentValue != null) && (killSignal.CurrentValue.ToString() != "0")))
+                    if (killSignal != null && killSignal.CurrentValue != null && killSignal.CurrentValue.ToString() != "0")
                     {
                         try
                         {
                             // Any failure, for example a stale id of a process that has already
                             // exited, is ignored.
-                            Process processById = Process.GetProcessById(int.Parse(killSignal.CurrentValue.ToString()));
-                            processById.Kill();
+                            Process.GetProcessById(int.Parse(killSignal.CurrentValue.ToString())).Kill();
                         }
                         catch
                         {
                         }
                     }
-                    System.Windows.Forms.Application.Exit();
+                    Application.Exit();
                 }
                 else
                 {
-                    System.Windows.Forms.Application.Exit();
+                    Application.Exit();
                 }
             }
             else
             {
-                Process currentProcess = Process.GetCurrentProcess();
                 // Publishes this process id for a later copy to find; it is never reset to 0 on
                 // exit.
-                killSignal.CurrentValue = currentProcess.Id;
+                killSignal.CurrentValue = Process.GetCurrentProcess().Id;
                 Thread.CurrentThread.Name = "Lumos";
                 Thread.CurrentThread.IsBackground = true;
-                System.Windows.Forms.Application.DoEvents();
+                Application.DoEvents();
                 Thread.CurrentThread.Priority = ThreadPriority.BelowNormal;
                 // Blocks here for the life of the program, because the clsMain constructor runs
                 // the loop.

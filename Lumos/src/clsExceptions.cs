@@ -36,7 +36,7 @@ namespace Lumos
                 // checked first, then class rules, then the class-and-title rules.
                 foreach (string exceptionName in CONFIG.exceptions.Keys)
                 {
-                    if (((int) appActive(exceptionName)) != 0)
+                    if (appActive(exceptionName) != IntPtr.Zero)
                     {
                         CONFIG.EXCEPTION_BACKLIGHT = CONFIG.exceptions[exceptionName];
                         return;
@@ -44,7 +44,7 @@ namespace Lumos
                 }
                 foreach (string exceptionClass in CONFIG.exceptions_class.Keys)
                 {
-                    if (((int) clsActive(exceptionClass)) != 0)
+                    if (clsActive(exceptionClass) != IntPtr.Zero)
                     {
                         CONFIG.EXCEPTION_BACKLIGHT = CONFIG.exceptions_class[exceptionClass];
                         return;
@@ -52,7 +52,7 @@ namespace Lumos
                 }
                 foreach (string exceptionClass in CONFIG.exceptions_progclass.Keys)
                 {
-                    if (((int) clspActive(exceptionClass)) != 0)
+                    if (clspActive(exceptionClass) != IntPtr.Zero)
                     {
                         CONFIG.EXCEPTION_BACKLIGHT = CONFIG.exceptions_progclass[exceptionClass];
                         return;

@@ -48,19 +48,19 @@ namespace Lumos
                 // Linear mode divides by an integer quotient: with MAX_BL_LUMENS 1444, MIN 0 and
                 // reported range 0..10, the step is 144, so a reading of 720 gives 0 + 720/144 =
                 // 5.
-                return (int)(CONFIG.MIN_REPORTED_BACKLIGHT + ((double)medium) / ((double)((CONFIG.MAX_BL_LUMENS - CONFIG.MIN_BL_LUMENS) / (CONFIG.MAX_REPORTED_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT))));
+                return (int)(CONFIG.MIN_REPORTED_BACKLIGHT + (double)medium / ((CONFIG.MAX_BL_LUMENS - CONFIG.MIN_BL_LUMENS) / (CONFIG.MAX_REPORTED_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT)));
             }
             if (CONFIG.BACKLIGHT_MODE == 1)
             {
                 // Quadratic mode: reading over the lumen range, squared, times the reported range;
                 // with range 1444 and levels 0..10, a reading of 722 gives 0.25 * 10 = 2.
-                return (int)(CONFIG.MIN_REPORTED_BACKLIGHT + (Math.Pow(((double)medium) / ((double)(CONFIG.MAX_BL_LUMENS - CONFIG.MIN_BL_LUMENS)), 2.0) * (CONFIG.MAX_REPORTED_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT)));
+                return (int)(CONFIG.MIN_REPORTED_BACKLIGHT + Math.Pow((double)medium / (CONFIG.MAX_BL_LUMENS - CONFIG.MIN_BL_LUMENS), 2.0) * (CONFIG.MAX_REPORTED_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT));
             }
             if (CONFIG.BACKLIGHT_MODE == 2)
             {
                 // Square-root mode brightens faster in dim light; the same 722 of 1444 gives
                 // sqrt(0.5) * 10 = 7.
-                return (int)(CONFIG.MIN_REPORTED_BACKLIGHT + (Math.Sqrt(((double)medium) / ((double)(CONFIG.MAX_BL_LUMENS - CONFIG.MIN_BL_LUMENS))) * (CONFIG.MAX_REPORTED_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT)));
+                return (int)(CONFIG.MIN_REPORTED_BACKLIGHT + Math.Sqrt((double)medium / (CONFIG.MAX_BL_LUMENS - CONFIG.MIN_BL_LUMENS)) * (CONFIG.MAX_REPORTED_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT));
             }
             if (CONFIG.BACKLIGHT_MODE == 3)
             {
@@ -119,32 +119,32 @@ namespace Lumos
         {
             for (int i = 0; i < CONFIG.MANUAL.Length; i++)
             {
-                if ((i >= (CONFIG.MIN_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT)) && (i <= (CONFIG.MAX_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT)))
+                if (i >= CONFIG.MIN_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT && i <= CONFIG.MAX_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT)
                 {
                     // At the lowest allowed index, readings below its threshold also map to this
                     // first band.
-                    if ((i == (CONFIG.MIN_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT)) && (CONFIG.MANUAL.Length > 1))
+                    if (i == CONFIG.MIN_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT && CONFIG.MANUAL.Length > 1)
                     {
                         if (lumens < CONFIG.MANUAL[i])
                         {
-                            return (i + 1);
+                            return i + 1;
                         }
-                        if ((lumens >= CONFIG.MANUAL[i]) && (lumens < CONFIG.MANUAL[i + 1]))
+                        if (lumens >= CONFIG.MANUAL[i] && lumens < CONFIG.MANUAL[i + 1])
                         {
-                            return (i + 1);
+                            return i + 1;
                         }
                     }
                     // At the highest allowed index, everything at or above its threshold maps
                     // here, so there is no upper bound.
-                    if (((i == (CONFIG.MAX_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT)) && (CONFIG.MANUAL.Length > 1)) && (lumens >= CONFIG.MANUAL[i]))
+                    if (i == CONFIG.MAX_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT && CONFIG.MANUAL.Length > 1 && lumens >= CONFIG.MANUAL[i])
                     {
-                        return (i + 1);
+                        return i + 1;
                     }
                     // This comparison reads MANUAL[i + 1]; at the last array index it throws, and
                     // the caller turns that into -1.
-                    if (((CONFIG.MANUAL.Length > 2) && (lumens >= CONFIG.MANUAL[i])) && (lumens < CONFIG.MANUAL[i + 1]))
+                    if (CONFIG.MANUAL.Length > 2 && lumens >= CONFIG.MANUAL[i] && lumens < CONFIG.MANUAL[i + 1])
                     {
-                        return (i + 1);
+                        return i + 1;
                     }
                 }
             }
@@ -167,7 +167,7 @@ namespace Lumos
             luminosity[2] = luminosity[1];
             luminosity[1] = luminosity[0];
             luminosity[0] = lumens;
-            return ((((luminosity[0] + luminosity[1]) + luminosity[2]) + luminosity[3]) / 4);
+            return (luminosity[0] + luminosity[1] + luminosity[2] + luminosity[3]) / 4;
         }
     }
 }

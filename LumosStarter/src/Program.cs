@@ -55,8 +55,6 @@ namespace LumosStarter
             // same folder.
             string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
 
-            Process p;
-
             if (killSignal != null)
             {
                 if (killSignal.CurrentValue != null)
@@ -68,8 +66,7 @@ namespace LumosStarter
                     {
                         try
                         {
-                            p = Process.GetProcessById((int.Parse(killSignal.CurrentValue.ToString())));
-                            p.Kill();
+                            Process.GetProcessById(int.Parse(killSignal.CurrentValue.ToString())).Kill();
                         }
                         catch { }
                     }
@@ -96,7 +93,6 @@ namespace LumosStarter
 
             if (delay)
             {
-                handle = IntPtr.Zero;
                 handle = HTCNativeMethods.HTCSensorOpen(HTCSensor.Light);
                 HTCNativeMethods.HTCSensorGetDataOutput(handle, out sensorData);
 
