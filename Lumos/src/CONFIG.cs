@@ -322,21 +322,21 @@ namespace Lumos
         {
             line = line.Trim();
             int index = line.IndexOf(":");
-            string s = line.Substring(index + 1, line.Length - index - 1);
-            s = s.Trim();
-            index = s.IndexOf(",");
-            string str2 = s.Substring(0, index);
-            str2 = str2.Trim();
-            s = s.Substring(index + 1, s.Length - index - 1);
-            s = s.Trim();
-            int num2 = 0;
+            string rightSide = line.Substring(index + 1, line.Length - index - 1);
+            rightSide = rightSide.Trim();
+            index = rightSide.IndexOf(",");
+            string progName = rightSide.Substring(0, index);
+            progName = progName.Trim();
+            rightSide = rightSide.Substring(index + 1, rightSide.Length - index - 1);
+            rightSide = rightSide.Trim();
+            int bright = 0;
             try
             {
-                num2 = int.Parse(s);
+                bright = int.Parse(rightSide);
             }
             catch
             {
-                MessageBox.Show("Brigtness level for application " + str2 + " is invalid, discarting rule.");
+                MessageBox.Show("Brigtness level for application " + progName + " is invalid, discarting rule.");
                 return;
             }
             // The tag is searched anywhere in the trimmed line, so an application name containing
@@ -345,15 +345,15 @@ namespace Lumos
             {
                 if (line.Contains("EXCPRG"))
                 {
-                    exceptions.Add(str2, num2);
+                    exceptions.Add(progName, bright);
                 }
                 else if (line.Contains("EXCCLS"))
                 {
-                    exceptions_class.Add(str2, num2);
+                    exceptions_class.Add(progName, bright);
                 }
                 else if (line.Contains("EXCCLP"))
                 {
-                    exceptions_progclass.Add(str2, num2);
+                    exceptions_progclass.Add(progName, bright);
                 }
             }
             catch (ArgumentException)

@@ -18,12 +18,12 @@ namespace Lumos
             // the EXCPRG keys; class rules are ignored.
             if (CONFIG.EXCEPTION_ONLY_ACTIVE_WINDOW == 1)
             {
-                string str = getWindowName(GetForegroundWindow());
+                string title = getWindowName(GetForegroundWindow());
                 foreach (string exceptionName in CONFIG.exceptions.Keys)
                 {
                     // The first matching key in dictionary order wins, so overlapping names give
                     // an order-dependent result.
-                    if (str.Trim().Contains(exceptionName.Trim()))
+                    if (title.Trim().Contains(exceptionName.Trim()))
                     {
                         CONFIG.EXCEPTION_BACKLIGHT = CONFIG.exceptions[exceptionName];
                         return;
@@ -89,9 +89,9 @@ namespace Lumos
                 // Titles longer than 63 characters are truncated, so longer rule names can never
                 // match.
                 int capacity = 64;
-                StringBuilder s = new StringBuilder(capacity);
-                GetWindowText(hwnd, s, capacity);
-                return s.ToString();
+                StringBuilder name = new StringBuilder(capacity);
+                GetWindowText(hwnd, name, capacity);
+                return name.ToString();
             }
             catch
             {

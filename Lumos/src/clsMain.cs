@@ -37,9 +37,9 @@ namespace Lumos
         /// Maps the averaged reading to a backlight level; -1 means "use the hardware minimum" to
         /// capBrightness, and is also returned for an unknown mode.
         /// </summary>
-        private int calculateBrightness(int medium)
+        private int calculateBrightness(int average)
         {
-            if (medium < CONFIG.DIM_TO_MINIMUM_BELOW)
+            if (average < CONFIG.DIM_TO_MINIMUM_BELOW)
             {
                 return -1;
             }
@@ -48,19 +48,19 @@ namespace Lumos
                 // Linear mode divides by an integer quotient: with MAX_BL_LUMENS 1444, MIN 0 and
                 // reported range 0..10, the step is 144, so a reading of 720 gives 0 + 720/144 =
                 // 5.
-                return (int)(CONFIG.MIN_REPORTED_BACKLIGHT + (double)medium / ((CONFIG.MAX_BL_LUMENS - CONFIG.MIN_BL_LUMENS) / (CONFIG.MAX_REPORTED_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT)));
+                return (int)(CONFIG.MIN_REPORTED_BACKLIGHT + (double)average / ((CONFIG.MAX_BL_LUMENS - CONFIG.MIN_BL_LUMENS) / (CONFIG.MAX_REPORTED_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT)));
             }
             if (CONFIG.BACKLIGHT_MODE == 1)
             {
                 // Quadratic mode: reading over the lumen range, squared, times the reported range;
                 // with range 1444 and levels 0..10, a reading of 722 gives 0.25 * 10 = 2.
-                return (int)(CONFIG.MIN_REPORTED_BACKLIGHT + Math.Pow((double)medium / (CONFIG.MAX_BL_LUMENS - CONFIG.MIN_BL_LUMENS), 2.0) * (CONFIG.MAX_REPORTED_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT));
+                return (int)(CONFIG.MIN_REPORTED_BACKLIGHT + Math.Pow((double)average / (CONFIG.MAX_BL_LUMENS - CONFIG.MIN_BL_LUMENS), 2.0) * (CONFIG.MAX_REPORTED_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT));
             }
             if (CONFIG.BACKLIGHT_MODE == 2)
             {
                 // Square-root mode brightens faster in dim light; the same 722 of 1444 gives
                 // sqrt(0.5) * 10 = 7.
-                return (int)(CONFIG.MIN_REPORTED_BACKLIGHT + Math.Sqrt((double)medium / (CONFIG.MAX_BL_LUMENS - CONFIG.MIN_BL_LUMENS)) * (CONFIG.MAX_REPORTED_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT));
+                return (int)(CONFIG.MIN_REPORTED_BACKLIGHT + Math.Sqrt((double)average / (CONFIG.MAX_BL_LUMENS - CONFIG.MIN_BL_LUMENS)) * (CONFIG.MAX_REPORTED_BACKLIGHT - CONFIG.MIN_REPORTED_BACKLIGHT));
             }
             if (CONFIG.BACKLIGHT_MODE == 3)
             {
@@ -68,7 +68,7 @@ namespace Lumos
                 // falls through to -1.
                 try
                 {
-                    return manualLevel(medium);
+                    return manualLevel(average);
                 }
                 catch
                 {
@@ -83,8 +83,8 @@ namespace Lumos
         /// </summary>
         public void mainLoop()
         {
-            int seconds = 0;
-            int currentBrightness = 0;
+            int polls = 0;
+            int average = 0;
             while (ACTIVE)
             {
                 power.refreshPowerState();
@@ -92,18 +92,18 @@ namespace Lumos
                 // and the counter does not advance.
                 if (power.curState != PowerAwareness.DevicePowerState.D4)
                 {
-                    currentBrightness = updateLuminosity((int)lightreader.GetLumens());
-                    if (seconds >= CONFIG.EXTRA_POLLS_BEFORE_SET)
+                    average = updateLuminosity((int)lightreader.GetLumens());
+                    if (polls >= CONFIG.EXTRA_POLLS_BEFORE_SET)
                     {
                         // The exception check runs right before setBrightness because
                         // setBrightness clears EXCEPTION_BACKLIGHT after using it.
                         clsExceptions.checkExceptionBrightness();
-                        backlight.setBrightness(calculateBrightness(currentBrightness));
-                        seconds = 0;
+                        backlight.setBrightness(calculateBrightness(average));
+                        polls = 0;
                     }
                     else
                     {
-                        seconds++;
+                        polls++;
                     }
                 }
                 System.Threading.Thread.Sleep(CONFIG.POLLING_INTERVAL);

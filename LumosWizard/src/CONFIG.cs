@@ -418,19 +418,19 @@ namespace LumosWizard
             int atIndex = line.IndexOf(":");
 
             //split left from right side
-            string leftSide = line.Substring(atIndex + 1, line.Length - atIndex - 1);
-            leftSide = leftSide.Trim();
+            string rightSide = line.Substring(atIndex + 1, line.Length - atIndex - 1);
+            rightSide = rightSide.Trim();
 
-            atIndex = leftSide.IndexOf(",");
-            string progName = leftSide.Substring(0, atIndex);
+            atIndex = rightSide.IndexOf(",");
+            string progName = rightSide.Substring(0, atIndex);
             progName = progName.Trim();
 
-            leftSide = leftSide.Substring(atIndex + 1, leftSide.Length - atIndex - 1);
-            leftSide = leftSide.Trim();
+            rightSide = rightSide.Substring(atIndex + 1, rightSide.Length - atIndex - 1);
+            rightSide = rightSide.Trim();
             int bright = 0;
             try
             {
-                bright = int.Parse(leftSide);
+                bright = int.Parse(rightSide);
             }
             catch
             {

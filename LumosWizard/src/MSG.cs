@@ -30,9 +30,9 @@ namespace LumosWizard
             return res;
         }
 
-        public static void control(Control str)
+        public static void control(Control control)
         {
-            str.Text = go(str.Text);
+            control.Text = go(control.Text);
         }
 
         /// <summary>
