@@ -83,7 +83,7 @@ namespace LumosStarter
             // the launch is held back by at most 30 seconds.
             if (sensorData.Luminance == 0)
             {
-                System.Threading.Thread.Sleep(15000);
+                Thread.Sleep(15000);
                 delay = true;
             }
 
@@ -98,7 +98,7 @@ namespace LumosStarter
 
                 if (sensorData.Luminance == 0)
                 {
-                    System.Threading.Thread.Sleep(15000);
+                    Thread.Sleep(15000);
                 }
 
                 HTCNativeMethods.HTCSensorClose(handle);
