@@ -39,12 +39,6 @@ namespace Lumos
             return GetRawSensorData().Luminance * 2.0;
         }
     }
-}
-
-namespace Lumos
-{
-    using System;
-    using System.Runtime.InteropServices;
 
     /// <summary>
     /// Luminance is an int: GetLumens doubles it, and the lumen range reaches 1444.
